@@ -287,6 +287,14 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             }
         }
 
+        /// <summary>
+        /// Logs an object as JSON, prefixed with the member and line that logged it.
+        /// </summary>
+        public static void Debug(this ILog log, object obj, [CallerMemberName] string callerMemberName = "", [CallerLineNumber] int callerLineNumber = 0)
+        {
+            log.Debug($"{callerMemberName}({callerLineNumber}) :: {JsonConvert.SerializeObject(obj)}");
+        }
+
         public static string FrontName = "UseToggle";
     }
 }

@@ -63,7 +63,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 				throw new PaymentActionFailedException($"{name}. Sum can't be changed. Please set sum equal '{todata.Sum:0:00}'", false);
 			// Stores transactionId for the order so that ReturnPayment can find this transaction
 			// later.
-			PluginHelpers.OrdersData.UpdateTransaction(order.Id, transactionId: transactionId);
+			PluginHelpers.OrdersData.UpdateTransaction(order.Id, transactionIdD: transactionId);
 		}
 
 		public override void OnPaymentDeleting(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)

@@ -3,7 +3,6 @@ using GraphQL.Client.Abstractions.Websocket;
 using GraphQL.Client.Http;
 using GraphQL.Client.Serializer.Newtonsoft;
 using Newtonsoft.Json;
-using PluginHelpers;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.UseTogglePlugin.Properties;
 using Brarovo.Front.Api.UseTogglePlugin.Uploader.Answers;
@@ -268,7 +267,7 @@ mutation(
 
             qLHttpClientOptions = new GraphQLHttpClientOptions
             {
-                EndPoint = new Uri("https://api.mytoggle.io/graphql")
+                EndPoint = new Uri(Settings.Default.ToggleEndPoint)
             };
 
             Reconnect();

@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Uploader.Answers
         public long PerPage { get; set; }
     }
 
-    public class UseToggleCardsAnswerCards
+    public class UseToggleCardsAnswerCards : IBalanceAdjustmentCard
     {
         [JsonProperty("card_reference")]
         public string CardReference { get; set; }
