@@ -59,6 +59,36 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
 
         public static OrdersData Store => PluginHelpers.OrdersData;
 
+        /// <summary>
+        /// Runs an action with the cashier's answers on standard input and gives what it wrote.
+        /// </summary>
+        public static string Run(Action action, string input = "")
+        {
+            var output = new StringWriter();
+            var (oldOut, oldIn) = (Console.Out, Console.In);
+            Console.SetOut(output);
+            Console.SetIn(new StringReader(input));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+                Console.SetIn(oldIn);
+            }
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// A new front that creates the plug-in, as the host program does.
+        /// </summary>
+        public static (InMemory.Front, UseTogglePlugin) Start()
+        {
+            var front = new InMemory.Front(Terminal);
+            return (front, (UseTogglePlugin)front.Load(typeof(UseTogglePlugin).Assembly));
+        }
+
         public static GraphQLUploader Uploader => uploader ?? (uploader = new GraphQLUploader());
 
         public static long Balance(string card) => Service.Cards[card].Balance;

@@ -99,9 +99,10 @@ namespace Brarovo.Front.Api.InMemory
         public List<IOrderItem> ItemList { get; } = new List<IOrderItem>();
         public List<PaymentItem> PaymentList { get; } = new List<PaymentItem>();
         public Dictionary<string, string> ExternalData { get; } = new Dictionary<string, string>();
+        // The plug-in sees copies, as the front's orders are read-only snapshots.
         public IReadOnlyList<IOrderGuest> Guests => GuestList;
-        public IReadOnlyList<IOrderItem> Items => ItemList;
-        public IReadOnlyList<IPaymentItem> Payments => PaymentList;
+        public IReadOnlyList<IOrderItem> Items => ItemList.ToList();
+        public IReadOnlyList<IPaymentItem> Payments => PaymentList.ToList();
     }
 
     public sealed class OrderEditScreen : IOrderEditScreen
