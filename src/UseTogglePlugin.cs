@@ -360,7 +360,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                     // The discount part follows the same sign and scale rule as Tender. For
                     // example, -250 becomes 2.50, added to any existing discount item.
                     var sum = decimal.Negate(decimal.Round(payment.Discount / 100m, 2));
-                    if (dPaymentItem == null) newDPayItem = session.AddExternalPaymentItem(sum, false, null, null, UseTogglePaymentProcessor.paymentType, obj.Item2.TryGetOrderById(obj.Item1.Id));
+                    if (dPaymentItem == null) newDPayItem = session.AddExternalPaymentItem(sum, false, null, null, UseToggleDiscountProcessor.paymentType, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     else sum += dPaymentItem.Sum;
 
                     var data = JsonConvert.SerializeObject(new ToggleAdditionalData

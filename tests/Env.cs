@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.InMemory;
 using Brarovo.Front.Api.UseTogglePlugin.Properties;
@@ -90,6 +92,24 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         }
 
         public static GraphQLUploader Uploader => uploader ?? (uploader = new GraphQLUploader());
+
+        /// <summary>
+        /// Calls one of the plug-in's private handlers, as the front would once it is registered.
+        /// </summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            try
+            {
+                return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        public static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
         public static long Balance(string card) => Service.Cards[card].Balance;
 

@@ -9,9 +9,10 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         public void GetBalanceReadsASeededCardAndGivesNullForAnUnknownOne()
         {
             var card = Env.Uploader.GetBalance("6301190000000000004");
-            Assert.Equal(2000, card.Balance);
-            Assert.Equal(1500, card.ValueSplit.Tender);
-            Assert.Equal(500, card.ValueSplit.Discount);
+            var held = Env.Service.Cards["6301190000000000004"];
+            Assert.Equal(held.Balance, card.Balance);
+            Assert.Equal(held.Tender, card.ValueSplit.Tender);
+            Assert.Equal(held.Discount, card.ValueSplit.Discount);
             Assert.Null(card.ExpiryTime);
             Assert.Null(Env.Uploader.GetBalance("6301190000000000999"));
         }

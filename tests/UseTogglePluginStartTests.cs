@@ -61,11 +61,11 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             var (front, _) = Env.Start();
             var order = Env.NewOrder(Env.CardLine("Sale card digital", 30m, 30m));
             var before = Env.Balance(Env.Card);
-            var payment = Env.Uploader.CreateBalanceAdjustmentPay(order, 55m, Env.Card);
+            var payment = Env.Uploader.CreateBalanceAdjustmentPay(order, 5m, Env.Card);
             Env.Store.SaveTransaction(order.Id, payment.ReturnRefernce, payment.LineItemId);
-            order.PaymentList.Add(new PaymentItem { Sum = 50m, Type = UseTogglePaymentProcessor.paymentType });
-            order.PaymentList.Add(new PaymentItem { Sum = 5m, Type = UseToggleDiscountProcessor.paymentType });
-            Assert.Equal(before - 5500, Env.Balance(Env.Card));
+            order.PaymentList.Add(new PaymentItem { Sum = 4m, Type = UseTogglePaymentProcessor.paymentType });
+            order.PaymentList.Add(new PaymentItem { Sum = 1m, Type = UseToggleDiscountProcessor.paymentType });
+            Assert.Equal(before - 500, Env.Balance(Env.Card));
 
             Env.Run(() => front.ShowOrderEditScreen(order));
 

@@ -64,6 +64,13 @@ namespace Brarovo.Front.Api.InMemory
         public string CustomData { get; set; }
     }
 
+    public sealed class PaymentDataContext : IPaymentDataContext
+    {
+        public string CustomData { get; set; }
+
+        public string GetCustomData() => CustomData;
+    }
+
     public sealed class ItemComment : IOrderItemComment
     {
         public string Comment { get; set; }
