@@ -1,7 +1,9 @@
 using Brarovo.Front.Api.Attributes;
+using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UseTogglePlugin.Sql;
 using System;
+using System.Linq;
 
 namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 {
@@ -15,6 +17,27 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 	{
 		protected string paymentSystemKey;
 		protected string paymentSystemName;
+
+		/// <summary>
+		/// Returns the external payment type that uses this key, or null when none does.
+		/// </summary>
+		protected static IPaymentType FindPaymentType(string key)
+		{
+			return PluginContext.Operations.GetPaymentTypes().FirstOrDefault(paymentType => paymentType.Kind == PaymentTypeKind.External
+				&& PluginContext.Operations.GetPaymentSystemKey(paymentType) == key
+			);
+		}
+
+		/// <summary>
+		/// Pay's check: the custom data must be readable and hold the paid sum.
+		/// </summary>
+		protected void CheckPaidSum(decimal sum, IPaymentDataContext context)
+		{
+			var todata = PluginHelpers.GetToggleAdditionalData(context.GetCustomData(), "Pay") ?? throw new PaymentActionFailedException(paymentSystemName + ". customData is null", false);
+			// Exact equality is required, so any edit to the amount makes the payment fail.
+			if (todata.Sum != sum)
+				throw new PaymentActionFailedException($"{paymentSystemName}. Sum can't be changed. Please set sum equal '{todata.Sum:0:00}'", false);
+		}
 
 		[UsedImplicitly]
 		public string PaymentSystemKey => paymentSystemKey;

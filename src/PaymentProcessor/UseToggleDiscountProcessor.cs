@@ -32,9 +32,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 		{
 			get
 			{
-				return PluginContext.Operations.GetPaymentTypes().FirstOrDefault(paymentType => paymentType.Kind == PaymentTypeKind.External
-					&& PluginContext.Operations.GetPaymentSystemKey(paymentType) == key
-				);
+				return FindPaymentType(key);
 			}
 		}
 
@@ -57,10 +55,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 
 		public override void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
 		{
-			var todata = PluginHelpers.GetToggleAdditionalData(context.GetCustomData(), "Pay") ?? throw new PaymentActionFailedException(name + ". customData is null", false);
-			// Exact equality is required, so any edit to the amount makes the payment fail.
-			if (todata.Sum != sum)
-				throw new PaymentActionFailedException($"{name}. Sum can't be changed. Please set sum equal '{todata.Sum:0:00}'", false);
+			CheckPaidSum(sum, context);
 			// Stores transactionId for the order so that ReturnPayment can find this transaction
 			// later.
 			PluginHelpers.OrdersData.UpdateTransaction(order.Id, transactionIdD: transactionId);

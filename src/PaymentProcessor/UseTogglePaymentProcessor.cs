@@ -1,8 +1,6 @@
 using System;
-using System.Linq;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
-using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Security;
@@ -30,9 +28,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 		{
 			get
 			{
-				return PluginContext.Operations.GetPaymentTypes().FirstOrDefault(paymentType => paymentType.Kind == PaymentTypeKind.External
-					&& PluginContext.Operations.GetPaymentSystemKey(paymentType) == key
-				);
+				return FindPaymentType(key);
 			}
 		}
 
@@ -52,9 +48,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 
 		public override void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
 		{
-			var todata = PluginHelpers.GetToggleAdditionalData(context.GetCustomData(), "Pay") ?? throw new PaymentActionFailedException(name + ". customData is null", false);
-			if (todata.Sum != sum)
-				throw new PaymentActionFailedException($"{name}. Sum can't be changed. Please set sum equal '{todata.Sum:0:00}'", false);
+			CheckPaidSum(sum, context);
 			PluginHelpers.OrdersData.UpdateTransaction(order.Id, transactionIdP: transactionId);
 		}
 
