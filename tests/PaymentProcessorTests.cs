@@ -41,7 +41,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
 
             Env.Run(() =>
             {
-                Assert.Throws<PaymentActionFailedException>(() => payment.Pay(5m, order, null, paymentId, null, null, null, null, null, context));
+                var refused = Assert.Throws<PaymentActionFailedException>(() => payment.Pay(5m, order, null, paymentId, null, null, null, null, null, context));
+                Assert.Contains($"'{4m:0.00}'", refused.Message);
                 Assert.Throws<PaymentActionFailedException>(() => payment.Pay(4m, order, null, paymentId, null, null, null, null, null, new PaymentDataContext()));
                 payment.Pay(4m, order, null, paymentId, null, null, null, null, null, context);
                 discount.Pay(4m, order, null, discountId, null, null, null, null, null, context);

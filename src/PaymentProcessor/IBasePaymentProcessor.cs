@@ -36,7 +36,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 			var todata = PluginHelpers.GetToggleAdditionalData(context.GetCustomData(), "Pay") ?? throw new PaymentActionFailedException(paymentSystemName + ". customData is null", false);
 			// Exact equality is required, so any edit to the amount makes the payment fail.
 			if (todata.Sum != sum)
-				throw new PaymentActionFailedException($"{paymentSystemName}. Sum can't be changed. Please set sum equal '{todata.Sum:0:00}'", false);
+				throw new PaymentActionFailedException($"{paymentSystemName}. Sum can't be changed. Please set sum equal '{todata.Sum:0.00}'", false);
 		}
 
 		[UsedImplicitly]
