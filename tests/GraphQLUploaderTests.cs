@@ -1,4 +1,9 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.UseTogglePlugin.Properties;
+using Brarovo.Front.Api.UseTogglePlugin.Uploader;
 using Xunit;
 
 namespace Brarovo.Front.Api.UseTogglePlugin.Tests
@@ -47,7 +52,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             var order = Env.NewOrder(Env.CardLine("Replenish card 6301190000000000004", 20m, 18m));
             var before = Env.Balance("6301190000000000004");
 
-            var topUp = Env.Uploader.CreateBalanceAdjustmentTopUp(order, order.Items.OfType<Data.Orders.IOrderProductItem>()).Single();
+            var topUp = Env.Uploader.CreateBalanceAdjustmentTopUp(order, order.Items.OfType<IOrderProductItem>()).Single();
 
             Assert.False(topUp.Failed);
             Assert.Equal(2000, topUp.Value);
@@ -64,7 +69,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         {
             var order = Env.NewOrder(Env.CardLine("Sale card digital", 20m, 20m), Env.CardLine("Sale card 6301190000000000099", 30m, 25m));
 
-            var answers = Env.Uploader.CreateOrder(order, order.Items.OfType<Data.Orders.IOrderProductItem>());
+            var answers = Env.Uploader.CreateOrder(order, order.Items.OfType<IOrderProductItem>());
 
             var digital = answers[0].UseToggleCreateDigitalAnswer.CreateOrder.LineItems.Single().Card;
             Assert.Matches("^63011900[0-9]{11}$", digital.CardReference);
@@ -73,6 +78,34 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             Assert.Equal(3000, answers[1].UseToggleCreateDigitalAnswer.CreateOrder.LineItems.Single().Card.Balance);
             Assert.Equal(500, Env.Service.Cards["6301190000000000099"].Discount);
             Assert.Equal(new[] { $"{order.Number},1,c0", $"{order.Number},1,c1" }, Env.Store.GetTransaction(order.Id).MerchantRef.Select(m => m.MerchantRef1).OrderBy(r => r));
+        }
+
+        [Fact]
+        public void ATokenWithinThirtySecondsOfItsExpiryIsRenewedFirst()
+        {
+            typeof(GraphQLUploader).GetField("ExpiriedTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Env.Uploader, DateTime.Now.AddSeconds(10));
+            var logins = Env.Service.Operations.Count(operation => operation == "loginUser");
+
+            Assert.NotNull(Env.Uploader.GetBalance(Env.Card));
+            Assert.Equal(logins + 1, Env.Service.Operations.Count(operation => operation == "loginUser"));
+        }
+
+        [Fact]
+        public void WithNoServiceAtLoginNoOrderIsCreated()
+        {
+            var order = Env.NewOrder(Env.CardLine("Sale card digital", 20m, 20m));
+            Settings.Default["ToggleEndPoint"] = "http://127.0.0.1:1/graphql";
+            try
+            {
+                using (var uploader = new GraphQLUploader())
+                {
+                    Assert.Null(uploader.CreateOrder(order, order.Items.OfType<IOrderProductItem>()));
+                }
+            }
+            finally
+            {
+                Env.ApplySettings();
+            }
         }
 
         [Fact]

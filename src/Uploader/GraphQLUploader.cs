@@ -404,7 +404,7 @@ mutation(
             PluginContext.Log.Info("GraphQLUploader.GetProducts :: started.");
 
             // Only the first linked account is ever used, both here and when creating orders.
-            if (!accounts.Any())
+            if (accounts == null || !accounts.Any())
                 return; // if we haven't active account
 
             GraphQLHttpRequest request = new GraphQLHttpRequest()
@@ -740,7 +740,7 @@ mutation(
 
             // Returns null rather than an empty list when there is no account or no matching
             // product, so callers must check for both.
-            if (!accounts.Any())
+            if (accounts == null || !accounts.Any())
             {
                 PluginContext.Log.Error("GraphQLUploader.CreateOrderDigital :: Accounts not found.");
                 return null;
@@ -805,7 +805,7 @@ mutation(
                         {
                             product_id = product.Id,
                             price = (int)((openPrice + additional) * 100),
-                            quantity = 8,
+                            quantity = 1,
                             is_digital = true,
                             adjustments = AdditionalValObj.ToArray()
                         });
@@ -814,7 +814,7 @@ mutation(
                         {
                             product_id = product.Id,
                             price = (int)((openPrice + additional) * 100),
-                            quantity = 3,
+                            quantity = 1,
                             is_digital = false,
                             card_reference = productCustomName,
                             adjustments = AdditionalValObj.ToArray()
@@ -823,8 +823,8 @@ mutation(
 
                 }
 
-                // Digital and physical cards are sent with different fixed channel ids and
-                // quantities. These are paired with the "digital" test above.
+                // Digital and physical cards are sent with different fixed channel ids. These are
+                // paired with the "digital" test above.
                 int salh_channel_id = productCustomName.Equals("digital") ? 7 : 3;
 
 
@@ -990,7 +990,7 @@ mutation(
             if (String.IsNullOrEmpty(AuthToken))
                 Auth();
 
-            if (DateTime.Now.AddSeconds(-30) >= ExpiriedTime)
+            if (DateTime.Now.AddSeconds(30) >= ExpiriedTime)
                 Auth();
 
             graphQLClient.HttpClient

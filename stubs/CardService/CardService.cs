@@ -222,7 +222,7 @@ namespace CardService
         private JObject CreateOrder(JObject variables)
         {
             var lines = new JArray();
-            foreach (var item in variables["order_items"])
+            foreach (var item in variables["order_items"].SelectMany(item => Enumerable.Repeat(item, (int)item["quantity"])))
             {
                 var reference = (bool)item["is_digital"] ? "63011900" + random.Next(100000).ToString("00000") + random.Next(1000000).ToString("000000") : (string)item["card_reference"];
                 var discount = (item["adjustments"] as JArray ?? new JArray()).Sum(adjustment => (long)adjustment["value"]);
