@@ -54,6 +54,22 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         }
 
         [Fact]
+        public void DeleteTransactionTakesTheOrdersEntriesWithIt()
+        {
+            var orderId = Guid.NewGuid();
+            Guid payment = Guid.NewGuid(), discount = Guid.NewGuid();
+            Env.Store.SaveTransaction(orderId, "5,1,p1", 51);
+            Env.Store.UpdateTransaction(orderId, transactionIdP: payment);
+            Env.Store.UpdateTransaction(orderId, transactionIdD: discount);
+            var id = Env.Store.GetTransaction(orderId).Id;
+
+            Env.Store.DeleteTransaction(orderId, payment, discount);
+
+            Assert.Null(Env.Store.GetTransaction(orderId));
+            Assert.Empty(Env.Store.MerchantRef.Where(m => m.Id_OrdersSale == id));
+        }
+
+        [Fact]
         public void TheFileOpenedAgainHoldsTheRows()
         {
             var orderId = Guid.NewGuid();

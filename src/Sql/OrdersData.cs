@@ -267,8 +267,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Sql
         }
 
         /// <summary>
-        /// Deletes only the row that matches all three values. With no match, the data is left as
-        /// is.
+        /// Deletes only the row that matches all three values, with its merchant entries. With no
+        /// match, the data is left as is.
         /// </summary>
         public void DeleteTransaction(Guid orderId, Guid? transactionIdP, Guid? transactionIdD)
         {
@@ -280,6 +280,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Sql
 
                 if (o != null)
                 {
+                    _instance.MerchantRef.DeleteAllOnSubmit(o.MerchantRef);
                     _instance.OrdersSale.DeleteOnSubmit(o);
                     _instance.SubmitChanges();
                 }
@@ -295,7 +296,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Sql
         {
             try
             {
-                lock (lockShiftControlDBContext)
+                lock (lockShiftControlStaticDBContext)
                 {
                     return func();
                 }
