@@ -6,6 +6,7 @@ using Brarovo.Front.Api.UseTogglePlugin.Resources;
 using Brarovo.Front.Api.UseTogglePlugin.Sql;
 using Brarovo.Front.Api.UseTogglePlugin.Uploader;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
@@ -49,8 +50,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             }
 
             // Whatever the source, the card must be exactly 19 characters long, or the length
-            // error is set.
-            if(card.Length != 19)
+            // error is set. A cancel or a wrong selection keeps its own error.
+            if(string.IsNullOrEmpty(strError) && card.Length != 19)
             {
                 strError = Language.IncorrectLength;
             }
@@ -128,7 +129,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin
 
         /// <summary>
         /// Parsing is tried first in the current culture, then with '.' turned into ',', then with
-        /// ',' turned into '.'. Each retry runs only after a FormatException. If no form parses,
+        /// ',' turned into '.'. Each retry runs only after a FormatException. The first two take no
+        /// group separator, so "12,5" under a '.' culture is 12.5, not 125. If no form parses,
         /// the result is 0, so unparseable text and "0" look the same. Null or out-of-range input
         /// still throws, since only FormatException is caught.
         /// </summary>
@@ -137,13 +139,13 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             decimal val = 0;
             try
             {
-                val = decimal.Parse(str);
+                val = decimal.Parse(str, NumberStyles.Number & ~NumberStyles.AllowThousands);
             }
             catch (FormatException)
             {
                 try
                 {
-                    val = decimal.Parse(str.Replace(".", ","));
+                    val = decimal.Parse(str.Replace(".", ","), NumberStyles.Number & ~NumberStyles.AllowThousands);
                 }
                 catch (FormatException)
                 {

@@ -11,6 +11,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         {
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal(12.5m, "12.5".StrToDecimal());
+            Assert.Equal(12.5m, "12,5".StrToDecimal());
             Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
             Assert.Equal(12.5m, "12.5".StrToDecimal());
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-CH");
