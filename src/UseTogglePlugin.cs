@@ -246,10 +246,10 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             }
 
             // The remaining amount is the order total minus the payments already on it. A missing
-            // payment list counts as zero. A remainder of exactly zero means there is nothing left
+            // payment list counts as zero. A remainder of zero or less means there is nothing left
             // to pay.
             var price = obj.Item1.ResultSum - (obj.Item1.Payments?.Sum(s => s.Sum) ?? decimal.Zero);
-            if (price == decimal.Zero)
+            if (price <= decimal.Zero)
             {
                 obj.Item3.ShowOkPopup(PluginHelpers.FrontName, Language.AddButtonToPaymentScreen_TheOrderHasEnoughMoneyToPay);
                 return;
@@ -347,8 +347,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                         DiscountId = dPaymentItem?.Id ?? Guid.Empty
                     });
                     PluginContext.Log.Debug(tPaymentItem, nameof(AddButtonToPaymentScreen));
-                    session.ChangeExternalPaymentItemCustomData(data, newTPayItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
-                    session.ChangePaymentItemSum(sum, sum, sum, newTPayItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
+                    session.ChangeExternalPaymentItemCustomData(data, newTPayItem ?? (IPaymentItemStub)tPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
+                    session.ChangePaymentItemSum(sum, sum, sum, newTPayItem ?? (IPaymentItemStub)tPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     // Changes are submitted only when the session actually recorded an edit.
                     if (session.HasChanges) obj.Item2.SubmitChanges(session, obj.Item2.GetCredentials());
                 }
@@ -372,8 +372,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                         DiscountId = dPaymentItem?.Id ?? Guid.Empty
                     });
                     PluginContext.Log.Debug(dPaymentItem, nameof(AddButtonToPaymentScreen));
-                    session.ChangeExternalPaymentItemCustomData(data, newDPayItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
-                    session.ChangePaymentItemSum(sum, sum, sum, newDPayItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
+                    session.ChangeExternalPaymentItemCustomData(data, newDPayItem ?? (IPaymentItemStub)dPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
+                    session.ChangePaymentItemSum(sum, sum, sum, newDPayItem ?? (IPaymentItemStub)dPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     if (session.HasChanges) obj.Item2.SubmitChanges(session, obj.Item2.GetCredentials());
                 }
             }
@@ -999,10 +999,15 @@ namespace Brarovo.Front.Api.UseTogglePlugin
         /// </summary>
         public void Dispose()
         {
-            ShutdownUiDispatcher();
+            if (ownsUiDispatcher) ShutdownUiDispatcher();
 
             subscriptions?.Dispose();
         }
+
+        /// <summary>
+        /// Set once the plug-in has started its own UI thread, the only dispatcher Dispose stops.
+        /// </summary>
+        private static bool ownsUiDispatcher;
 
         private static void InitializeUiDispatcher()
         {
@@ -1035,6 +1040,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 // This blocks until Startup has fired, so Application.Current is set before any
                 // handler can open a keypad.
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
             finally
             {

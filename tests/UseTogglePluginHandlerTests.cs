@@ -11,6 +11,8 @@ using Brarovo.Front.Api.InMemory;
 using Brarovo.Front.Api.OperationContexts;
 using Brarovo.Front.Api.UI;
 using Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor;
+using Brarovo.Front.Api.UseTogglePlugin.Reports;
+using Brarovo.Front.Api.UseTogglePlugin.Uploader.Answers;
 using Xunit;
 
 namespace Brarovo.Front.Api.UseTogglePlugin.Tests
@@ -75,6 +77,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             Assert.Contains("[POPUP] Error: Card 6301190000000000003 has expired. Use other card.", Pay(order, "6301190000000000003"));
             order.PaymentList.Add(new PaymentItem { Sum = 10m, Type = Env.Terminal.PaymentTypes[0] });
             Assert.Contains("[POPUP] UseToggle: The order has enough money to pay.", Pay(order, Env.Card));
+            order.PaymentList.Add(new PaymentItem { Sum = 2m, Type = Env.Terminal.PaymentTypes[0] });
+            Assert.Contains("[POPUP] UseToggle: The order has enough money to pay.", Pay(order, Env.Card));
             Assert.DoesNotContain("[KEYPAD]", Pay(order, Env.Card));
         }
 
@@ -106,6 +110,16 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             Assert.Contains("<f1>REPLENISHEMENT CARD</f1>", output);
             Assert.Contains("<f1>CREATED CARD</f1>", output);
             Assert.Contains("<pair left=\"Card PIN\"", output);
+        }
+
+        [Fact]
+        public void ACreatedLineItemWithoutACardIsPrintedWithoutANumber()
+        {
+            var answer = new CreateOrderAnswer { ProductName = "Gift card", UseToggleCreateDigitalAnswer = new UseToggleCreateDigitalAnswer { CreateOrder = new CreateOrder { LineItems = new List<LineItem> { new LineItem() } } } };
+
+            var receipt = string.Concat(PrintReport.PrintCreatedDigitalCard(new List<CreateOrderAnswer> { answer }, Env.NewOrder()));
+
+            Assert.Contains("<pair left=\"Card\" right=\"No card number\" />", receipt);
         }
 
         [Fact]

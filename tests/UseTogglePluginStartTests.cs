@@ -15,12 +15,13 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         {
             var logins = Env.Service.Operations.Count(operation => operation == "loginUser");
 
-            var output = Env.Run(() => Env.Start());
+            var output = Env.Run(() => Env.Start().Item1.Dispose());
 
             Assert.True(File.Exists(Path.Combine(Env.Terminal.DataStorageDirectoryPath, "ut_sales_005.sdf")));
             Assert.Equal(logins + 1, Env.Service.Operations.Count(operation => operation == "loginUser"));
             Assert.Contains("[WARN] Module 21044718 is not licensed.", output);
             Assert.DoesNotContain("[MESSAGE]", output);
+            Assert.DoesNotContain("[ERROR]", output);
         }
 
         [Fact]

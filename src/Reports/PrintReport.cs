@@ -190,12 +190,12 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Reports
 																  new XAttribute("right", item.Card?.CardReference??"No card number"))); ;
 						yield return new XElement("pair",
 													 new XAttribute("left", Language.CardPIN),
-													 new XAttribute("right", item.Card.Pin));
+													 new XAttribute("right", item.Card?.Pin ?? ""));
 						yield return new XElement("pair",
 													 new XAttribute("left", Language.InitialBalance),
-													 new XAttribute("right", decimal.Round(((decimal)item.Card.Balance / 100), 2, MidpointRounding.ToEven).ToString("F")));
+													 new XAttribute("right", decimal.Round(((decimal)(item.Card?.Balance ?? 0) / 100), 2, MidpointRounding.ToEven).ToString("F")));
 						// The QR code holds the same card reference that is printed above it.
-						yield return new XElement("qrcode", item.Card.CardReference);
+						yield return new XElement("qrcode", item.Card?.CardReference);
 						yield return new XElement("np");
 						yield return new XElement("line");// тонкая горизонтальная линия
 						yield return new XElement("np");

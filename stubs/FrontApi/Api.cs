@@ -225,7 +225,7 @@ namespace Brarovo.Front.Api.Data.Payments
         PaymentTypeKind Kind { get; }
     }
 
-    public interface IPaymentItem
+    public interface IPaymentItem : Editors.Stubs.IPaymentItemStub
     {
         Guid Id { get; }
         decimal Sum { get; }
@@ -325,7 +325,9 @@ namespace Brarovo.Front.Api.Editors.Stubs
 {
     public interface IOrderProductItemStub { }
 
-    public interface INewPaymentItemStub { }
+    public interface IPaymentItemStub { }
+
+    public interface INewPaymentItemStub : IPaymentItemStub { }
 }
 
 namespace Brarovo.Front.Api.Editors
@@ -337,8 +339,8 @@ namespace Brarovo.Front.Api.Editors
         void SetOpenPrice(decimal price, IOrderProductItemStub item, IOrder order);
         void SetProductItemCustomName(string name, IOrder order, IOrderProductItemStub item);
         INewPaymentItemStub AddExternalPaymentItem(decimal sum, bool isProcessed, string customData, string silentCustomData, IPaymentType paymentType, IOrder order);
-        void ChangeExternalPaymentItemCustomData(string customData, INewPaymentItemStub item, IOrder order);
-        void ChangePaymentItemSum(decimal sum, decimal tenderSum, decimal resultSum, INewPaymentItemStub item, IOrder order);
+        void ChangeExternalPaymentItemCustomData(string customData, IPaymentItemStub item, IOrder order);
+        void ChangePaymentItemSum(decimal sum, decimal tenderSum, decimal resultSum, IPaymentItemStub item, IOrder order);
     }
 
     public interface IEditSessionResult

@@ -170,13 +170,13 @@ namespace Brarovo.Front.Api.InMemory
             return payment;
         }
 
-        public void ChangeExternalPaymentItemCustomData(string customData, INewPaymentItemStub item, IOrder order)
+        public void ChangeExternalPaymentItemCustomData(string customData, IPaymentItemStub item, IOrder order)
         {
             var payment = (PaymentItem)(item ?? throw new ArgumentNullException(nameof(item)));
             Changes.Add(() => payment.CustomData = customData);
         }
 
-        public void ChangePaymentItemSum(decimal sum, decimal tenderSum, decimal resultSum, INewPaymentItemStub item, IOrder order)
+        public void ChangePaymentItemSum(decimal sum, decimal tenderSum, decimal resultSum, IPaymentItemStub item, IOrder order)
         {
             var payment = (PaymentItem)(item ?? throw new ArgumentNullException(nameof(item)));
             Changes.Add(() => payment.Sum = sum);
