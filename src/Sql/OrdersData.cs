@@ -24,8 +24,6 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Sql
         /// </summary>
         private static readonly string dbName = $@"ut_sales_{PluginHelpers.VersionDB}.sdf";
 
-        private readonly object lockShiftControlDBContext = new object();
-
         public static void CreateDB()
         {
             // CreateDirectory does nothing when the folder already exists, so this is safe on
