@@ -242,7 +242,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 var dbTransaction = OrdersData.GetTransactionRef(orderId, data.MerchantRef, data.LineItemId);
                 _ = dbTransaction ?? throw new Exception(methodName + @".Refund :: dbTransaction is null.");
 
-                if (uploader.СreateReversal(dbTransaction.LineItemId, dbTransaction.MerchantRef))
+                if (uploader.CreateReversal(dbTransaction.LineItemId, dbTransaction.MerchantRef))
                 {
                     OrdersData.MarkAsRefunded(dbTransaction.LineItemId);
                 }
@@ -275,7 +275,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 }
                 else
                 {
-                    if (uploader.СreateReversal(merchantRef.LineItemId, merchantRef.MerchantRef1))
+                    if (uploader.CreateReversal(merchantRef.LineItemId, merchantRef.MerchantRef1))
                     {
                         OrdersData.MarkAsRefunded(merchantRef.LineItemId);
                     }

@@ -385,7 +385,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 // debit. Plugin payment items are removed from the order only when that reversal
                 // reports success. The exception is rethrown either way, so the host treats the
                 // payment as failed.
-                if (uploader.СreateReversal(payment.LineItemId, payment.ReturnRefernce))
+                if (uploader.CreateReversal(payment.LineItemId, payment.ReturnRefernce))
                 {
                     if (tPaymentItem != null) obj.Item2.DeletePaymentItem(tPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id), obj.Item2.GetCredentials());
                     if (dPaymentItem != null) obj.Item2.DeletePaymentItem(dPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id), obj.Item2.GetCredentials());

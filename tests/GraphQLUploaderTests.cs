@@ -115,9 +115,9 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             var first = Env.Uploader.CreateBalanceAdjustmentPay(Env.NewOrder(), 1m, Env.Card);
             var second = Env.Uploader.CreateBalanceAdjustmentPay(Env.NewOrder(), 2m, Env.Card);
 
-            Assert.True(Env.Uploader.СreateReversal(first.LineItemId, first.ReturnRefernce));
-            Assert.False(Env.Uploader.СreateReversal(first.LineItemId, first.ReturnRefernce));
-            Assert.True(Env.Uploader.СreateReversal(0, second.ReturnRefernce));
+            Assert.True(Env.Uploader.CreateReversal(first.LineItemId, first.ReturnRefernce));
+            Assert.False(Env.Uploader.CreateReversal(first.LineItemId, first.ReturnRefernce));
+            Assert.True(Env.Uploader.CreateReversal(0, second.ReturnRefernce));
             Assert.Equal(before, Env.Balance(Env.Card));
         }
     }

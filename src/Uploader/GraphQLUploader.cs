@@ -436,10 +436,10 @@ mutation(
             }
         }
 
-        public bool СreateReversal(long LineItemId, string MerchantRef)
+        public bool CreateReversal(long LineItemId, string MerchantRef)
         {
             bool Result = false;
-            PluginContext.Log.Info("GraphQLUploader.СreateReversal :: started.");
+            PluginContext.Log.Info("GraphQLUploader.CreateReversal :: started.");
 
             // A zero id means the caller has only the merchant reference. GetLineItemId also
             // returns 0 when nothing is found, and the reversal is then sent with 0.
@@ -473,10 +473,10 @@ mutation(
                 {
                     Result = true;
                     PluginContext.Log.Debug(answer,
-                                            callerMemberName: nameof(СreateReversal),
+                                            callerMemberName: nameof(CreateReversal),
                                             callerLineNumber: 191);
                 }
-            PluginContext.Log.Info($"GraphQLUploader.СreateReversal :: finished = ({Result}).");
+            PluginContext.Log.Info($"GraphQLUploader.CreateReversal :: finished = ({Result}).");
 
             return Result;
         }
@@ -511,7 +511,7 @@ mutation(
                 null;
 
             // Pay always uses suffix p1. The full reference is returned as ReturnRefernce so that
-            // it can be passed to СreateReversal later.
+            // it can be passed to CreateReversal later.
             var merchantTransactionReference = MerchantTransactionReferenceGenerator(order, "p", 1);
 
             GraphQLRequest request = new GraphQLRequest()
