@@ -263,7 +263,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
 
         public static void RefundAll(GraphQLUploader uploader, OrdersSale returns)
         {
-            PluginContext.Log.Info("IBasePaymentProcessor.RefundAll");
+            PluginContext.Log.Info("PluginHelpers.RefundAll");
 
             // Entries are processed newest first, by descending Id.
             foreach (var merchantRef in returns.MerchantRef.OrderByDescending(x => x.Id))

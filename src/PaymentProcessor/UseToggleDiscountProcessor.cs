@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 	/// Discount payment type. Pay checks the sum against the custom data, while deleting or
 	/// returning the payment refunds everything recorded for the order.
 	/// </summary>
-	sealed class UseToggleDiscountProcessor : IBasePaymentProcessor
+	sealed class UseToggleDiscountProcessor : BasePaymentProcessor
 	{
 		private static readonly string key = "UseToggleDiscount";
 		public static readonly string name = "UseToggle Discount";

@@ -13,7 +13,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 	/// Card payment type. Pay checks the sum against the custom data, returning the payment refunds
 	/// what was recorded for its transaction, and deleting it refunds its own line item.
 	/// </summary>
-	sealed class UseTogglePaymentProcessor : IBasePaymentProcessor
+	sealed class UseTogglePaymentProcessor : BasePaymentProcessor
 	{
 		private static readonly string key = "UseToggle";
 		public static readonly string name = "UseToggle";

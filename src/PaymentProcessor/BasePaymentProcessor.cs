@@ -13,7 +13,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.PaymentProcessor
 	/// throw. Subclasses must set paymentSystemKey and paymentSystemName in their constructor,
 	/// because the properties just return these fields.
 	/// </summary>
-	abstract class IBasePaymentProcessor : IPaymentProcessor
+	abstract class BasePaymentProcessor : IPaymentProcessor
 	{
 		protected string paymentSystemKey;
 		protected string paymentSystemName;
