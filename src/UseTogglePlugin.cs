@@ -52,7 +52,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
         /// <summary>
         /// Gets or sets the product.
         /// </summary>
-        private IProduct toogleProduct { get; set; }
+        private IProduct toggleProduct { get; set; }
 
         #endregion
 
@@ -64,8 +64,8 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             ToRemove = null;
             // The product is found by its configured number. When it is missing, only an error
             // message is shown, and the price lists stay empty.
-            toogleProduct = PluginContext.Operations.GetAllProducts().FirstOrDefault(p => p.Number.Equals(Settings.Default.ToggleProductNumber));
-            if (toogleProduct == null)
+            toggleProduct = PluginContext.Operations.GetAllProducts().FirstOrDefault(p => p.Number.Equals(Settings.Default.ToggleProductNumber));
+            if (toggleProduct == null)
             {
                 PluginContext.Operations.AddErrorMessage(string.Format(Resources.Language.UseTogglePlugin_Number0NotFoundInBackOffice, Settings.Default.ToggleProductNumber), PluginHelpers.FrontName);
             }
@@ -73,11 +73,11 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             {
                 try
                 {
-                    if (!toogleProduct.CanSetOpenPrice) throw new Exception(string.Format(Resources.Language.UseTogglePlugin_TheOpenPriceSettingMustBeEnabled));
-                    if (string.IsNullOrEmpty(toogleProduct.DescriptionForeign)) throw new Exception(Resources.Language.UseTogglePlugin_DescriptionForeignIsNotPopulatedWithSettings);
+                    if (!toggleProduct.CanSetOpenPrice) throw new Exception(string.Format(Resources.Language.UseTogglePlugin_TheOpenPriceSettingMustBeEnabled));
+                    if (string.IsNullOrEmpty(toggleProduct.DescriptionForeign)) throw new Exception(Resources.Language.UseTogglePlugin_DescriptionForeignIsNotPopulatedWithSettings);
                     // DescriptionForeign carries the configuration, one "key=values" entry per
                     // line.
-                    var param = toogleProduct.DescriptionForeign.Split('\n').ToList();
+                    var param = toggleProduct.DescriptionForeign.Split('\n').ToList();
                     // replenishPrices is assigned before salePrices. If the salePrices line is
                     // missing or bad, replenish prices are loaded but sale prices stay empty.
                     replenishPrices = GetPriceList("replenishPrices", param);
@@ -85,7 +85,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 }
                 catch (Exception e)
                 {
-                    var text = $"Product {toogleProduct.Name} ({toogleProduct.Number})";
+                    var text = $"Product {toggleProduct.Name} ({toggleProduct.Number})";
                     PluginContext.Operations.AddErrorMessage($"{text} {e.Message}", PluginHelpers.FrontName);
                 }
             }
@@ -341,7 +341,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                     var data = JsonConvert.SerializeObject(new ToggleAdditionalData
                     {
                         LineItemId = payment.LineItemId,
-                        MerchantRef = payment.ReturnRefernce,
+                        MerchantRef = payment.ReturnReference,
                         Sum = sum,
                         PaymentId = tPaymentItem?.Id ?? Guid.Empty,
                         DiscountId = dPaymentItem?.Id ?? Guid.Empty
@@ -366,7 +366,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                     var data = JsonConvert.SerializeObject(new ToggleAdditionalData
                     {
                         LineItemId = payment.LineItemId,
-                        MerchantRef = payment.ReturnRefernce,
+                        MerchantRef = payment.ReturnReference,
                         Sum = sum,
                         PaymentId = tPaymentItem?.Id ?? Guid.Empty,
                         DiscountId = dPaymentItem?.Id ?? Guid.Empty
@@ -385,7 +385,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 // debit. Plugin payment items are removed from the order only when that reversal
                 // reports success. The exception is rethrown either way, so the host treats the
                 // payment as failed.
-                if (uploader.CreateReversal(payment.LineItemId, payment.ReturnRefernce))
+                if (uploader.CreateReversal(payment.LineItemId, payment.ReturnReference))
                 {
                     if (tPaymentItem != null) obj.Item2.DeletePaymentItem(tPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id), obj.Item2.GetCredentials());
                     if (dPaymentItem != null) obj.Item2.DeletePaymentItem(dPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id), obj.Item2.GetCredentials());
@@ -398,7 +398,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             // This record of the order, merchant reference and line item is what later refunds
             // look up by order id. These refunds run from the order edit screen handler and from
             // the closed-order path in BeforeDoCheque.
-            PluginHelpers.OrdersData.SaveTransaction(obj.Item1.Id, payment.ReturnRefernce, payment.LineItemId);
+            PluginHelpers.OrdersData.SaveTransaction(obj.Item1.Id, payment.ReturnReference, payment.LineItemId);
 
             var cardExternalData = obj.Item2.TryGetOrderExternalDataByKey(obj.Item2.TryGetOrderById(obj.Item1.Id), PluginHelpers.FrontName);
             // Each card use appends one "[cardRef;tender;discount]" entry with the signs flipped
@@ -464,14 +464,14 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 {
                     obj.Item4.ChangeProgressBarMessage(Language.PrintUseToggleInformationNPleaseWait);
 
-                    var cardc = GetReplenishementCards(obj.Item1);
+                    var cardc = GetReplenishmentCards(obj.Item1);
 
                     if (cardc != null && cardc.Any())
                     {
                         // Top-ups are sent and printed before new cards are created. Both happen
                         // before the cheque is closed.
                         var lineIds = uploader.CreateBalanceAdjustmentTopUp(obj.Item1, cardc);
-                        var doc = PrintReport.PrintReplenishementCard(lineIds, obj.Item1);
+                        var doc = PrintReport.PrintReplenishmentCard(lineIds, obj.Item1);
                         PrintReport.PrintToggleDocument(PluginContext.Operations, Language.REPLENISHEMENTCARD, doc);
                     }
 
@@ -554,7 +554,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
        /// </summary>
        /// <param name="order"></param>
        /// <returns></returns>
-        private IEnumerable<IOrderProductItem> GetReplenishementCards(IOrder order)
+        private IEnumerable<IOrderProductItem> GetReplenishmentCards(IOrder order)
         {
             // This is lazily evaluated, so the order items are scanned again each time the result
             // is enumerated.
@@ -893,7 +893,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 // price equal to the chosen amount. This is why the constructor insists on
                 // CanSetOpenPrice. The custom name set next is what the regular expressions later
                 // match.
-                var orderProductItemStub = session.AddOrderProductItem(Guid.NewGuid(), decimal.One, toogleProduct, os.GetOrderById(order.Id), order.Guests[0]);
+                var orderProductItemStub = session.AddOrderProductItem(Guid.NewGuid(), decimal.One, toggleProduct, os.GetOrderById(order.Id), order.Guests[0]);
                 session.SetOpenPrice(sum, orderProductItemStub, os.GetOrderById(order.Id));
                 session.SetProductItemCustomName(actionName + " card " + cardNumber, os.GetOrderById(order.Id), orderProductItemStub);
                 if (session.HasChanges)

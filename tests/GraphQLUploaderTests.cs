@@ -33,9 +33,9 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             Assert.Equal(-1250, payment.Value);
             Assert.Equal(before - 1250, Env.Balance(Env.Card));
             Assert.Equal(-1250, payment.Tender + payment.Discount);
-            Assert.StartsWith($"{order.Number},1,", payment.ReturnRefernce);
-            Assert.EndsWith(",p1", payment.ReturnRefernce);
-            Assert.Equal(payment.ReturnRefernce, Env.Service.LineItems.Single(item => item.Id == payment.LineItemId).MerchantReference);
+            Assert.StartsWith($"{order.Number},1,", payment.ReturnReference);
+            Assert.EndsWith(",p1", payment.ReturnReference);
+            Assert.Equal(payment.ReturnReference, Env.Service.LineItems.Single(item => item.Id == payment.LineItemId).MerchantReference);
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         [Fact]
         public void ATokenWithinThirtySecondsOfItsExpiryIsRenewedFirst()
         {
-            typeof(GraphQLUploader).GetField("ExpiriedTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Env.Uploader, DateTime.Now.AddSeconds(10));
+            typeof(GraphQLUploader).GetField("ExpiryTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Env.Uploader, DateTime.Now.AddSeconds(10));
             var logins = Env.Service.Operations.Count(operation => operation == "loginUser");
 
             Assert.NotNull(Env.Uploader.GetBalance(Env.Card));
@@ -115,9 +115,9 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             var first = Env.Uploader.CreateBalanceAdjustmentPay(Env.NewOrder(), 1m, Env.Card);
             var second = Env.Uploader.CreateBalanceAdjustmentPay(Env.NewOrder(), 2m, Env.Card);
 
-            Assert.True(Env.Uploader.CreateReversal(first.LineItemId, first.ReturnRefernce));
-            Assert.False(Env.Uploader.CreateReversal(first.LineItemId, first.ReturnRefernce));
-            Assert.True(Env.Uploader.CreateReversal(0, second.ReturnRefernce));
+            Assert.True(Env.Uploader.CreateReversal(first.LineItemId, first.ReturnReference));
+            Assert.False(Env.Uploader.CreateReversal(first.LineItemId, first.ReturnReference));
+            Assert.True(Env.Uploader.CreateReversal(0, second.ReturnReference));
             Assert.Equal(before, Env.Balance(Env.Card));
         }
     }

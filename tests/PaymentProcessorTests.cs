@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
         {
             var order = Env.NewOrder();
             var debit = Env.Uploader.CreateBalanceAdjustmentPay(order, 1m, Env.Card);
-            Env.Store.SaveTransaction(order.Id, debit.ReturnRefernce, debit.LineItemId);
+            Env.Store.SaveTransaction(order.Id, debit.ReturnReference, debit.LineItemId);
             return (order, debit);
         }
 
@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             Env.Run(() =>
             {
                 payment.ReturnPayment(1m, returned.Id, Guid.Empty, transactionId, null, null, null, null, null);
-                payment.OnPaymentDeleting(deleted, null, null, null, null, null, Data(new ToggleAdditionalData { MerchantRef = debit.ReturnRefernce, LineItemId = debit.LineItemId }));
+                payment.OnPaymentDeleting(deleted, null, null, null, null, null, Data(new ToggleAdditionalData { MerchantRef = debit.ReturnReference, LineItemId = debit.LineItemId }));
             });
 
             Assert.Equal(before, Env.Balance(Env.Card));

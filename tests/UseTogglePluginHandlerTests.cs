@@ -128,7 +128,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             var before = Env.Balance(Env.Card);
             var original = Env.NewOrder();
             var payment = Env.Uploader.CreateBalanceAdjustmentPay(original, 3m, Env.Card);
-            Env.Store.SaveTransaction(original.Id, payment.ReturnRefernce, payment.LineItemId);
+            Env.Store.SaveTransaction(original.Id, payment.ReturnReference, payment.LineItemId);
             var storno = Env.NewOrder();
             storno.Status = OrderStatus.Closed;
             storno.StornedOrderId = original.Id;

@@ -63,7 +63,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Tests
             var order = Env.NewOrder(Env.CardLine("Sale card digital", 30m, 30m));
             var before = Env.Balance(Env.Card);
             var payment = Env.Uploader.CreateBalanceAdjustmentPay(order, 5m, Env.Card);
-            Env.Store.SaveTransaction(order.Id, payment.ReturnRefernce, payment.LineItemId);
+            Env.Store.SaveTransaction(order.Id, payment.ReturnReference, payment.LineItemId);
             order.PaymentList.Add(new PaymentItem { Sum = 4m, Type = UseTogglePaymentProcessor.paymentType });
             order.PaymentList.Add(new PaymentItem { Sum = 1m, Type = UseToggleDiscountProcessor.paymentType });
             Assert.Equal(before - 500, Env.Balance(Env.Card));

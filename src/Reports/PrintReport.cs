@@ -220,16 +220,16 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Reports
 												new XAttribute("left", Language.Closed),
 												new XAttribute("right", DateTime.Now.ToString()));
 		}
-		public static IEnumerable<XElement> PrintReplenishementCard(List<CreateBalanceAjustmentAnswer> replenishement, IOrder order)
+		public static IEnumerable<XElement> PrintReplenishmentCard(List<CreateBalanceAjustmentAnswer> replenishment, IOrder order)
 		{
 			yield return new XElement("np");
 			yield return new XElement("left",
 										 AddOrderInfo(order));
 			yield return new XElement("np");
 			// A single failed top-up suppresses the lines for every card in the list.
-			if (replenishement.Any(rep => rep.Failed))
+			if (replenishment.Any(rep => rep.Failed))
 			{
-				PluginContext.Log.Error("PrintReport.PrintReplenishementCard :: Not printed, because .UseToggleCreateDigitalAnswer.CreateOrder.LineItems is null.");
+				PluginContext.Log.Error("PrintReport.PrintReplenishmentCard :: Not printed, because .UseToggleCreateDigitalAnswer.CreateOrder.LineItems is null.");
 				yield return new XElement("wrap",
 											 new XElement("center",
 												 new XElement("f1", Language.WARNINGONEORMORE)));
@@ -242,7 +242,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Reports
 			}
 			else
 			{
-				foreach (var repCard in replenishement)
+				foreach (var repCard in replenishment)
 				{
 					yield return new XElement("f1",
 												 new XElement("pair",

@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Uploader
         GraphQLHttpClient graphQLClient;
 
         string AuthToken;
-        DateTime ExpiriedTime;
+        DateTime ExpiryTime;
         List<Account> accounts;
         Product product;
 
@@ -260,7 +260,7 @@ mutation(
         #endregion
 
 
-        #region Constuctors
+        #region Constructors
         public GraphQLUploader()
         {
             PluginContext.Log.Info("GraphQLUploader.ctor :: called.");
@@ -338,12 +338,12 @@ mutation(
             {
                 HttpResponseHeaders Headers = response.ResponseHeaders;
                 Headers.TryGetValues("Authorization", out IEnumerable<string> AuthorizationHeader);
-                Headers.TryGetValues("X-Authorization-Expires-At", out IEnumerable<string> ExpiriedTimeHeader);
+                Headers.TryGetValues("X-Authorization-Expires-At", out IEnumerable<string> ExpiryTimeHeader);
 
                 // The token and expiry must be stored before GetAccounts and GetProducts run. Both
                 // go through GetRequest, which would otherwise call Auth again.
                 AuthToken = AuthorizationHeader.FirstOrDefault();
-                DateTime.TryParseExact(ExpiriedTimeHeader.FirstOrDefault(), "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture, DateTimeStyles.None, out ExpiriedTime);
+                DateTime.TryParseExact(ExpiryTimeHeader.FirstOrDefault(), "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture, DateTimeStyles.None, out ExpiryTime);
 
                 // Accounts come first because GetProducts reads accounts[0].
                 GetAccounts();
@@ -510,7 +510,7 @@ mutation(
             CreateBalanceAjustmentAnswer createOrderDigital_ =
                 null;
 
-            // Pay always uses suffix p1. The full reference is returned as ReturnRefernce so that
+            // Pay always uses suffix p1. The full reference is returned as ReturnReference so that
             // it can be passed to CreateReversal later.
             var merchantTransactionReference = MerchantTransactionReferenceGenerator(order, "p", 1);
 
@@ -550,7 +550,7 @@ mutation(
                         Discount = answer.CreateBalanceAdjustment.ValueSplit.Discount,
                         Tender = answer.CreateBalanceAdjustment.ValueSplit.Tender,
                         LineItemId = answer.CreateBalanceAdjustment.LineItem.Id,
-                        ReturnRefernce = merchantTransactionReference,
+                        ReturnReference = merchantTransactionReference,
                     };
                 }
             }
@@ -825,7 +825,7 @@ mutation(
 
                 // Digital and physical cards are sent with different fixed channel ids. These are
                 // paired with the "digital" test above.
-                int salh_channel_id = productCustomName.Equals("digital") ? 7 : 3;
+                int salesChannelId = productCustomName.Equals("digital") ? 7 : 3;
 
 
                 GraphQLHttpRequest request = new GraphQLHttpRequest()
@@ -835,7 +835,7 @@ mutation(
                     {
                         account_id = accounts[0].Id,
                         merchant_id = Settings.Default.ToggleMerchantId,
-                        sales_channel_id = salh_channel_id,
+                        sales_channel_id = salesChannelId,
                         merchant_transaction_reference = MerchantTransactionReferenceGenerator(order, "s", count),
                         order_items = OrderItemInput.ToArray(),
                         group_fulfilment = true,
@@ -985,12 +985,12 @@ mutation(
         {
 
             // Auth runs when there is no token yet or when the call is within 30 seconds of the
-            // stored expiry. If the expiry header failed to parse, ExpiriedTime stays
+            // stored expiry. If the expiry header failed to parse, ExpiryTime stays
             // DateTime.MinValue and every call logs in again.
             if (String.IsNullOrEmpty(AuthToken))
                 Auth();
 
-            if (DateTime.Now.AddSeconds(30) >= ExpiriedTime)
+            if (DateTime.Now.AddSeconds(30) >= ExpiryTime)
                 Auth();
 
             graphQLClient.HttpClient

@@ -74,7 +74,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Uploader.Answers
         public string CardReference;
         public long Balance;
         public bool IsRefunded { get; set; }
-        public string ReturnRefernce { get; set; }
+        public string ReturnReference { get; set; }
         public long InitialBalance { get; set; }
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
