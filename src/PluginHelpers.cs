@@ -16,10 +16,10 @@ namespace Brarovo.Front.Api.UseTogglePlugin
     {
         /// <summary>
         /// Returns the card number together with an error text. The card is returned even when the
-        /// error is set, so callers must check the error first. className is filled with the
+        /// error is set, so callers must check the error first. methodName is filled with the
         /// calling member's name and prefixes the log line.
         /// </summary>
-        public static (string, string) ReadUseToggleCard(IViewManager vm, [CallerMemberName] string className = "")
+        public static (string, string) ReadUseToggleCard(IViewManager vm, [CallerMemberName] string methodName = "")
         {
             string card = string.Empty;
             string strError = string.Empty;
@@ -58,7 +58,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
 
             if (!string.IsNullOrEmpty(strError))
             {
-                PluginContext.Log.Error($"{className}:: {strError}");
+                PluginContext.Log.Error($"{methodName}:: {strError}");
             }
 
             return (card, strError);

@@ -304,9 +304,9 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             // The entered amount goes back into minor units and is capped again by the card
             // balance. For example, 9.00 gives 900. The cast to long drops any fraction below one
             // minor unit, so 9.005 gives 900.
-            var pp = Math.Min((long)(price * 100), card.Balance);
+            var minorUnits = Math.Min((long)(price * 100), card.Balance);
 
-            var payment = uploader.CreateBalanceAdjustmentPay(obj.Item1, decimal.Round(pp / 100m, 2), cardNumber);
+            var payment = uploader.CreateBalanceAdjustmentPay(obj.Item1, decimal.Round(minorUnits / 100m, 2), cardNumber);
             if (payment == null)
             {
                 PluginContext.Log.Error($"Pay :: {Language.PaymentOperationFailed}");
@@ -464,22 +464,22 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 {
                     obj.Item4.ChangeProgressBarMessage(Language.PrintUseToggleInformationNPleaseWait);
 
-                    var cardc = GetReplenishmentCards(obj.Item1);
+                    var replenishCards = GetReplenishmentCards(obj.Item1);
 
-                    if (cardc != null && cardc.Any())
+                    if (replenishCards != null && replenishCards.Any())
                     {
                         // Top-ups are sent and printed before new cards are created. Both happen
                         // before the cheque is closed.
-                        var lineIds = uploader.CreateBalanceAdjustmentTopUp(obj.Item1, cardc);
-                        var doc = PrintReport.PrintReplenishmentCard(lineIds, obj.Item1);
+                        var topUps = uploader.CreateBalanceAdjustmentTopUp(obj.Item1, replenishCards);
+                        var doc = PrintReport.PrintReplenishmentCard(topUps, obj.Item1);
                         PrintReport.PrintToggleDocument(PluginContext.Operations, Language.REPLENISHEMENTCARD, doc);
                     }
 
-                    var cardp = GetToggleNewCard(obj.Item1);
+                    var newCards = GetToggleNewCard(obj.Item1);
 
-                    if (cardp.Any())
+                    if (newCards.Any())
                     {
-                        var orders = uploader.CreateOrder(obj.Item1, cardp);
+                        var orders = uploader.CreateOrder(obj.Item1, newCards);
                         if (orders != null && orders.Any())
                         {
                             var doc = PrintReport.PrintCreatedDigitalCard(orders, obj.Item1);

@@ -28,10 +28,10 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Sql
         {
             // CreateDirectory does nothing when the folder already exists, so this is safe on
             // every start.
-            var ourConn = SQLCompact.SQL40.EnsureStoragePath(PluginContext.Integration.GetDataStorageDirectoryPath());
-            Directory.CreateDirectory(ourConn);
-            PluginContext.Log.Info($"Database path : {ourConn}");
-            var ourFullPath = Path.Combine(ourConn, dbName);
+            var storagePath = SQLCompact.SQL40.EnsureStoragePath(PluginContext.Integration.GetDataStorageDirectoryPath());
+            Directory.CreateDirectory(storagePath);
+            PluginContext.Log.Info($"Database path : {storagePath}");
+            var ourFullPath = Path.Combine(storagePath, dbName);
             // Size is capped at 2048 MB. The lock timeout of 300000 ms waits up to 5 minutes for a
             // lock, and changes flush every 1 second.
             string dataConnection = $@"Persist Security Info = False; Data Source = ""{ourFullPath}""; File Mode = 'Read Write'; Max Database Size = 2048; SSCE:Default Lock Timeout=300000; Flush interval = 1";

@@ -25,7 +25,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Uploader
     internal class GraphQLUploader : IDisposable
     {
         #region Fields
-        GraphQLHttpClientOptions qLHttpClientOptions;
+        GraphQLHttpClientOptions graphQLClientOptions;
         GraphQLHttpClient graphQLClient;
 
         string AuthToken;
@@ -265,7 +265,7 @@ mutation(
         {
             PluginContext.Log.Info("GraphQLUploader.ctor :: called.");
 
-            qLHttpClientOptions = new GraphQLHttpClientOptions
+            graphQLClientOptions = new GraphQLHttpClientOptions
             {
                 EndPoint = new Uri(Settings.Default.ToggleEndPoint)
             };
@@ -282,7 +282,7 @@ mutation(
         {
             PluginContext.Log.Info("GraphQLUploader.Reconnect :: started.");
 
-            graphQLClient = new GraphQLHttpClient(qLHttpClientOptions, new NewtonsoftJsonSerializer());
+            graphQLClient = new GraphQLHttpClient(graphQLClientOptions, new NewtonsoftJsonSerializer());
             // Sets the limit for each HTTP attempt. Retries add ToggleTriedTimeOutInSecond of
             // sleep between attempts.
             graphQLClient.HttpClient.Timeout = TimeSpan.FromSeconds(60);
