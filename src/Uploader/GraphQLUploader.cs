@@ -296,9 +296,7 @@ mutation(
 
         object WebsocketConnectionState(GraphQLWebsocketConnectionState x)
         {
-            PluginContext.Log.Debug(x,
-                                callerMemberName: nameof(WebsocketConnectionState),
-                                callerLineNumber: 58);
+            PluginContext.Log.Debug(x);
             return null;
         }
 
@@ -381,11 +379,8 @@ mutation(
             UseToggleAccountsAnswer answer = GetRequest<UseToggleAccountsAnswer>(request, EnumQLType.Query);
             if (answer != null)
             {
-                UseToggleAccountsAnswer answer_ = answer;
-                PluginContext.Log.Debug(answer_,
-                                        callerMemberName: nameof(GetAccounts),
-                                        callerLineNumber: 114);
-                List<Account> _accounts = answer_?.Accounts;
+                PluginContext.Log.Debug(answer);
+                List<Account> _accounts = answer?.Accounts;
                 if (_accounts != null)
                     this.accounts = _accounts;
             }
@@ -419,11 +414,8 @@ mutation(
             UseToggleProductsAnswer answer = GetRequest<UseToggleProductsAnswer>(request, EnumQLType.Query);
             if (answer != null)
             {
-                UseToggleProductsAnswer answer_ = answer;
-                PluginContext.Log.Debug(answer_,
-                                        callerMemberName: nameof(GetProducts),
-                                        callerLineNumber: 147);
-                List<Product> products = answer_.Products;
+                PluginContext.Log.Debug(answer);
+                List<Product> products = answer.Products;
                 if (products != null)
                 {
                     // The product is picked by exact, case-sensitive name match with the
@@ -472,9 +464,7 @@ mutation(
                 if (answer.CreateReversal != null)
                 {
                     Result = true;
-                    PluginContext.Log.Debug(answer,
-                                            callerMemberName: nameof(CreateReversal),
-                                            callerLineNumber: 191);
+                    PluginContext.Log.Debug(answer);
                 }
             PluginContext.Log.Info($"GraphQLUploader.CreateReversal :: finished = ({Result}).");
 
@@ -507,8 +497,7 @@ mutation(
 
             // Stays null unless the service returns an adjustment, so null means the payment did
             // not go through.
-            CreateBalanceAjustmentAnswer createOrderDigital_ =
-                null;
+            CreateBalanceAjustmentAnswer adjustment = null;
 
             // Pay always uses suffix p1. The full reference is returned as ReturnReference so that
             // it can be passed to CreateReversal later.
@@ -534,10 +523,8 @@ mutation(
             {
                 if (answer.CreateBalanceAdjustment != null)
                 {
-                    PluginContext.Log.Debug(answer,
-                                            callerMemberName: nameof(CreateBalanceAdjustmentPay),
-                                            callerLineNumber: 235);
-                    createOrderDigital_ = new CreateBalanceAjustmentAnswer()
+                    PluginContext.Log.Debug(answer);
+                    adjustment = new CreateBalanceAjustmentAnswer()
                     {
                         IsRefunded = false,
                         CardReference = answer.CreateBalanceAdjustment.LineItem.Card.CardReference,
@@ -558,7 +545,7 @@ mutation(
 
             PluginContext.Log.Info("GraphQLUploader.CreateBalanceAdjustment (Pay) :: finished.");
 
-            return createOrderDigital_;
+            return adjustment;
         }
 
         public List<CreateBalanceAjustmentAnswer> CreateBalanceAdjustmentTopUp(IOrder order, IEnumerable<IOrderProductItem> replenishmentCard)
@@ -567,7 +554,7 @@ mutation(
 
             int count = 0;
 
-            List<CreateBalanceAjustmentAnswer> createOrderDigital = new List<CreateBalanceAjustmentAnswer>();
+            List<CreateBalanceAjustmentAnswer> adjustments = new List<CreateBalanceAjustmentAnswer>();
 
             foreach (var certificate in replenishmentCard)
             {
@@ -617,10 +604,8 @@ mutation(
                 {
                     if (answer.CreateBalanceAdjustment != null)
                     {
-                        PluginContext.Log.Debug(answer,
-                                                callerMemberName: nameof(CreateBalanceAdjustmentTopUp),
-                                                callerLineNumber: 314);
-                        createOrderDigital.Add(new CreateBalanceAjustmentAnswer()
+                        PluginContext.Log.Debug(answer);
+                        adjustments.Add(new CreateBalanceAjustmentAnswer()
                         {
                             CardReference = answer.CreateBalanceAdjustment.LineItem.Card.CardReference,
                             Balance = answer.CreateBalanceAdjustment.LineItem.Card.Balance,
@@ -642,7 +627,7 @@ mutation(
                     {
                         // A rejected or failed top-up is still reported, with Failed set and the
                         // card reference taken from the item comment with spaces removed.
-                        createOrderDigital.Add(new CreateBalanceAjustmentAnswer()
+                        adjustments.Add(new CreateBalanceAjustmentAnswer()
                         {
                             CardReference = certificate.Comment.Comment.Replace(" ", ""),
                             Value = (int)(paidValue * 100),
@@ -652,7 +637,7 @@ mutation(
                 }
                 else
                 {
-                    createOrderDigital.Add(new CreateBalanceAjustmentAnswer()
+                    adjustments.Add(new CreateBalanceAjustmentAnswer()
                     {
                         CardReference = certificate.Comment.Comment.Replace(" ", ""),
                         Value = (int)(paidValue * 100),
@@ -663,7 +648,7 @@ mutation(
 
             PluginContext.Log.Info("GraphQLUploader.CreateBalanceAdjustmentList :: finished.");
 
-            return createOrderDigital;
+            return adjustments;
         }
 
         public long GetLineItemId(String merchanttransactionreference)
@@ -721,9 +706,7 @@ mutation(
             if (answer != null)
                 if (answer.RegisterCard?.Id != null)
                 {
-                    PluginContext.Log.Debug(answer,
-                        callerMemberName: nameof(RegisterCard),
-                        callerLineNumber: 402);
+                    PluginContext.Log.Debug(answer);
                     Result = true;
                 }
 
@@ -890,7 +873,7 @@ mutation(
 
         public UseToggleCardsAnswerCards GetBalance(string cardNumber)
         {
-            UseToggleCardsAnswerCards answer_ = null;
+            UseToggleCardsAnswerCards card = null;
 
             PluginContext.Log.Info("GraphQLUploader.GetBalance :: started.");
 
@@ -909,18 +892,16 @@ mutation(
 
             if (answer != null)
             {
-                PluginContext.Log.Debug(answer,
-                                        callerMemberName: nameof(GetBalance),
-                                        callerLineNumber: 575);
+                PluginContext.Log.Debug(answer);
                 // A total of 0 means no card has that reference, and null is returned. Otherwise
                 // the single card from page 1 with limit 1 is returned.
                 if (answer?.Cards?.Total != 0)
-                    answer_ = answer?.Cards?.Data.FirstOrDefault();
+                    card = answer?.Cards?.Data.FirstOrDefault();
             }
 
             PluginContext.Log.Info("GraphQLUploader.GetBalance :: finished.");
 
-            return answer_;
+            return card;
         }
         #endregion
 
