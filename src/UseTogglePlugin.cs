@@ -73,7 +73,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             {
                 try
                 {
-                    if (!toggleProduct.CanSetOpenPrice) throw new Exception(string.Format(Resources.Language.UseTogglePlugin_TheOpenPriceSettingMustBeEnabled));
+                    if (!toggleProduct.CanSetOpenPrice) throw new Exception(Resources.Language.UseTogglePlugin_TheOpenPriceSettingMustBeEnabled);
                     if (string.IsNullOrEmpty(toggleProduct.DescriptionForeign)) throw new Exception(Resources.Language.UseTogglePlugin_DescriptionForeignIsNotPopulatedWithSettings);
                     // DescriptionForeign carries the configuration, one "key=values" entry per
                     // line.
@@ -204,7 +204,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
         /// <param name="obj"></param>
         private void AddButtonToPaymentScreen((IOrder, IOperationService, IViewManager, (Guid, string, bool, string)) obj)
         {
-            var cardData = PluginHelpers.ReadUseToggleCard(obj.Item3, nameof(AddButtonToPaymentScreen));
+            var cardData = PluginHelpers.ReadUseToggleCard(obj.Item3);
             var cardNumber = cardData.Item1;
             var errorMessage = cardData.Item2;
             if (string.IsNullOrEmpty(cardNumber) && !string.IsNullOrEmpty(errorMessage))
@@ -258,7 +258,6 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             PluginContext.Log.Info($"{nameof(AddButtonToPaymentScreen)} ::  External window started.");
 
             var cts = new CancellationTokenSource();
-            var token = cts.Token;
 
             KeypadWindow wnd = null;
             // card.Balance is held in minor units, so it is divided by 100 before being compared
@@ -295,7 +294,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
 
             if (price == decimal.Zero)
             {
-                obj.Item3.ShowOkPopup(PluginHelpers.FrontName, Language.TheWriteOffAmountCannotBeEqualTo0, null); ;
+                obj.Item3.ShowOkPopup(PluginHelpers.FrontName, Language.TheWriteOffAmountCannotBeEqualTo0, null);
                 return;
             }
 
@@ -346,7 +345,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                         PaymentId = tPaymentItem?.Id ?? Guid.Empty,
                         DiscountId = dPaymentItem?.Id ?? Guid.Empty
                     });
-                    PluginContext.Log.Debug(tPaymentItem, nameof(AddButtonToPaymentScreen));
+                    PluginContext.Log.Debug(tPaymentItem);
                     session.ChangeExternalPaymentItemCustomData(data, newTPayItem ?? (IPaymentItemStub)tPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     session.ChangePaymentItemSum(sum, sum, sum, newTPayItem ?? (IPaymentItemStub)tPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     // Changes are submitted only when the session actually recorded an edit.
@@ -371,7 +370,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                         PaymentId = tPaymentItem?.Id ?? Guid.Empty,
                         DiscountId = dPaymentItem?.Id ?? Guid.Empty
                     });
-                    PluginContext.Log.Debug(dPaymentItem, nameof(AddButtonToPaymentScreen));
+                    PluginContext.Log.Debug(dPaymentItem);
                     session.ChangeExternalPaymentItemCustomData(data, newDPayItem ?? (IPaymentItemStub)dPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     session.ChangePaymentItemSum(sum, sum, sum, newDPayItem ?? (IPaymentItemStub)dPaymentItem, obj.Item2.TryGetOrderById(obj.Item1.Id));
                     if (session.HasChanges) obj.Item2.SubmitChanges(session, obj.Item2.GetCredentials());
@@ -421,7 +420,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             //Проверка баланса карты.
             if (num.Id == (int)UseToggleMenu.OrderPluginsMenu.CheckCardBalance)
             {
-                var cardData = PluginHelpers.ReadUseToggleCard(obj.Item1, nameof(AddButtonToPluginsMenu));
+                var cardData = PluginHelpers.ReadUseToggleCard(obj.Item1);
                 var cardNumber = cardData.Item1;
                 var errorMessage = cardData.Item2;
                 if (!string.IsNullOrEmpty(cardNumber) && string.IsNullOrEmpty(errorMessage))
@@ -564,7 +563,6 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 {
                     if (string.IsNullOrEmpty(item.ProductCustomName)) return null;
                     if (!patternReplenishMatching.IsMatch(item.ProductCustomName)) return null;
-                    var _ = patternReplenishMatching.Matches(item.ProductCustomName);
                     return item;
                 }).Where(n => n != null);
         }
@@ -582,7 +580,6 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                 {
                     if (string.IsNullOrEmpty(item.ProductCustomName)) return null;
                     if (!patternSaleMatching.IsMatch(item.ProductCustomName)) return null;
-                    var _ = patternSaleMatching.Matches(item.ProductCustomName);
                     return item;
                 }).Where(n => n != null);
         }
@@ -602,8 +599,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             var processedOrderItems = orderedOrderItems?.Where(x => x.Product.Number.Equals(Settings.Default.ToggleProductNumber));
             if (processedOrderItems != null && processedOrderItems.Any())
             {
-                var debag = methodName + " :: started.";
-                PluginContext.Log.Debug(debag);
+                PluginContext.Log.Debug(methodName + " :: started.");
 
                 foreach (var processedOrderItem in processedOrderItems)
                 {
@@ -620,8 +616,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                     }
                 }
 
-                debag = methodName + " :: finished.";
-                PluginContext.Log.Debug(debag);
+                PluginContext.Log.Debug(methodName + " :: finished.");
             }
         }
 
@@ -857,7 +852,6 @@ namespace Brarovo.Front.Api.UseTogglePlugin
                     PluginContext.Log.Info($"{nameof(AddToggleCardToOrder)} ::  External window started.");
 
                     var cts = new CancellationTokenSource();
-                    var token = cts.Token;
 
                     KeypadWindow wnd = null;
 
@@ -920,7 +914,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin
         private bool OrderEditCardSlided((CardInputDialogResult, IOrder, IOperationService, IViewManager) obj)
         {
             PluginContext.Log.Info($"{nameof(OrderEditCardSlided)} :: executed.");
-            PluginContext.Log.Debug($"{nameof(OrderEditCardSlided)} :: CardInputDialogResult :" + JsonConvert.SerializeObject(obj.Item1) + $".");
+            PluginContext.Log.Debug($"{nameof(OrderEditCardSlided)} :: CardInputDialogResult :" + JsonConvert.SerializeObject(obj.Item1) + ".");
             // The ';' and '?' characters are the start and end sentinels of magnetic track 2 data,
             // and they are removed before the number is validated.
             return AddToggleCardToOrder(obj.Item1.Track2.Replace(";", "").Replace("?", ""), obj.Item2, obj.Item3, obj.Item4);
@@ -956,12 +950,12 @@ namespace Brarovo.Front.Api.UseTogglePlugin
             }
             else if (data is CardInputDialogResult cardInputDialogResult)
             {
-                PluginContext.Log.Debug($"{nameof(ButtonToOrderEditScreen)} :: CardInputDialogResult : " + JsonConvert.SerializeObject(cardInputDialogResult) + $".");
+                PluginContext.Log.Debug($"{nameof(ButtonToOrderEditScreen)} :: CardInputDialogResult : " + JsonConvert.SerializeObject(cardInputDialogResult) + ".");
                 AddToggleCardToOrder(cardInputDialogResult.Track2.Replace(";", "").Replace("?", ""), obj.Item1, obj.Item2, obj.Item3);
             }
             else if (data is StringInputDialogResult stringInputDialogResult)
             {
-                PluginContext.Log.Debug($"{nameof(ButtonToOrderEditScreen)} :: StringInputDialogResult : " + stringInputDialogResult.Result + $".");
+                PluginContext.Log.Debug($"{nameof(ButtonToOrderEditScreen)} :: StringInputDialogResult : " + stringInputDialogResult.Result + ".");
                 // An empty entry is turned into "digital", meaning a new digital card.
                 AddToggleCardToOrder(string.IsNullOrEmpty(stringInputDialogResult.Result) ? "digital" : stringInputDialogResult.Result, obj.Item1, obj.Item2, obj.Item3);
             }

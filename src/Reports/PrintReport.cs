@@ -187,7 +187,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Reports
 						yield return new XElement("f1",
 													 new XElement("pair",
 																  new XAttribute("left", Language.Card),
-																  new XAttribute("right", item.Card?.CardReference??"No card number"))); ;
+																  new XAttribute("right", item.Card?.CardReference??"No card number")));
 						yield return new XElement("pair",
 													 new XAttribute("left", Language.CardPIN),
 													 new XAttribute("right", item.Card?.Pin ?? ""));
@@ -259,7 +259,7 @@ namespace Brarovo.Front.Api.UseTogglePlugin.Reports
 					yield return new XElement("np");
 					yield return new XElement("f1", new XElement("pair",
 													new XAttribute("left", Language.TotalBalance),
-													new XAttribute("right", decimal.Round(((decimal)repCard.Balance / 100), 2, MidpointRounding.ToEven).ToString("F")))); ;
+													new XAttribute("right", decimal.Round(((decimal)repCard.Balance / 100), 2, MidpointRounding.ToEven).ToString("F"))));
 					yield return new XElement("np");
 				}
 			}
